@@ -19,7 +19,7 @@ public static class BookFormat
         ReadOnlySpan<byte> signature = [137, 80, 78, 71, 13, 10, 26, 10];
         // 33 bytes is the smallest span holding the signature, the IHDR length and type, its 13
         // data bytes and its CRC. The IHDR width and height must match the declared page size.
-        if (png.Length < 33 || png.Length > BookLimits.MaxRenderedPageBytes || !png[..8].SequenceEqual(signature) ||
+        if (png.Length < 33 || png.Length > BookLimits.MaxPageBytes || !png[..8].SequenceEqual(signature) ||
             !png[12..16].SequenceEqual("IHDR"u8) ||
             BinaryPrimitives.ReadUInt32BigEndian(png[8..12]) != 13 ||
             BinaryPrimitives.ReadUInt32BigEndian(png[16..20]) != (uint)width ||
@@ -83,7 +83,7 @@ public static class BookFormat
                             pages[i] = new(page.Width, page.Height, record.Length, Convert.ToHexString(SHA256.HashData(record)));
                             // Leaves room for the 16-byte prefix, the largest allowed header and
                             // 1,024 signature bytes, which is the reader's signature cap.
-                            if (spool.Length + record.Length > BookLimits.MaxBookBytes - 16 - BookLimits.MaxHeaderBytes - 1024) throw new InvalidDataException("The protected book is too large.");
+                            if (spool.Length + record.Length > BookLimits.MaxPackageBytes - 16 - BookLimits.MaxHeaderBytes - 1024) throw new InvalidDataException("The protected book is too large.");
                             await spool.WriteAsync(record, cancellationToken);
                         }
                         finally

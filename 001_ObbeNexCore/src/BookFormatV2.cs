@@ -21,7 +21,7 @@ public static class BookFormatV2
     {
         BookLimits.CheckDimensions(width, height);
         ReadOnlySpan<byte> signature = [137, 80, 78, 71, 13, 10, 26, 10];
-        if (png.Length < 33 || png.Length > BookLimits.MaxRenderedPageBytes || !png[..8].SequenceEqual(signature) ||
+        if (png.Length < 33 || png.Length > BookLimits.MaxPageBytes || !png[..8].SequenceEqual(signature) ||
             !png[12..16].SequenceEqual("IHDR"u8) ||
             BinaryPrimitives.ReadUInt32BigEndian(png[8..12]) != 13 ||
             BinaryPrimitives.ReadUInt32BigEndian(png[16..20]) != (uint)width ||

@@ -33,7 +33,7 @@ public sealed class BookSession : IDisposable
         byte[]? bookKey = null;
         try
         {
-            if (publisherPublicKey.KeySize < 3072 || file.Length < 16 || file.Length > BookLimits.MaxBookBytes)
+            if (publisherPublicKey.KeySize < 3072 || file.Length < 16 || file.Length > BookLimits.MaxPackageBytes)
                 throw new InvalidDataException("Invalid book or publisher identity.");
             Span<byte> prefix = stackalloc byte[16];
             file.ReadExactly(prefix);
@@ -65,7 +65,7 @@ public sealed class BookSession : IDisposable
                 BookLimits.CheckDimensions(page.Width, page.Height);
                 // 61 is the 28 bytes of nonce and tag plus the smallest accepted PNG of 33 bytes.
                 // The hash must be 64 hex digits, one SHA-256.
-                if (page.PayloadLength is < 61 or > (BookLimits.MaxRenderedPageBytes + 28) || page.Sha256 == null || page.Sha256.Length != 64 || !page.Sha256.All(Uri.IsHexDigit))
+                if (page.PayloadLength is < 61 or > (BookLimits.MaxPageBytes + 28) || page.Sha256 == null || page.Sha256.Length != 64 || !page.Sha256.All(Uri.IsHexDigit))
                     throw new InvalidDataException("Invalid page descriptor.");
                 offsets[i] = expected; expected = checked(expected + page.PayloadLength);
                 if (expected > file.Length) throw new InvalidDataException("Truncated page data.");

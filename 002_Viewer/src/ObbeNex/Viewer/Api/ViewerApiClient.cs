@@ -35,7 +35,7 @@ public sealed class ViewerApiClient : IDisposable
     {
         _httpClient = new HttpClient
         {
-            BaseAddress = new Uri("https://books-api.example/"),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("OBBENEX_API_URL") ?? "https://books-api.example/"),
             Timeout = TimeSpan.FromSeconds(30)
         };
     }
