@@ -9,7 +9,7 @@ namespace ObbeNex.Tests;
 public sealed class CoreTests : IDisposable
 {
     private readonly string _directory = Directory.CreateTempSubdirectory("obbenex-core-").FullName;
-    private readonly byte[][] _pages = [StubServer.MakePng(64, 48, SKColors.Teal), StubServer.MakePng(40, 80, SKColors.Orange)];
+    private readonly RenderedPage[] _pages = [new(StubServer.MakePng(64, 48, SKColors.Teal), 64, 48), new(StubServer.MakePng(40, 80, SKColors.Orange), 40, 80)];
     private readonly RSA _device = RSA.Create(2048);
     private readonly RSA _publisher = RSA.Create(3072);
     private readonly DateTimeOffset _now = DateTimeOffset.UtcNow;
@@ -30,8 +30,11 @@ public sealed class CoreTests : IDisposable
     private Task WriteAsync(string path, DeviceRequest device, RSA publisher, Func<int, RenderedPage>? page = null,
         IProgress<int>? progress = null, CancellationToken cancellationToken = default)
         => BookFormat.WriteAsync(path, new BookDetails(Guid.NewGuid(), "Title", "Reader", _now, _now.AddDays(1)), device, publisher,
-            _pages.Length, i => Task.FromResult(page?.Invoke(i) ?? new RenderedPage((byte[])_pages[i].Clone(), i == 0 ? 64 : 40, i == 0 ? 48 : 80)),
+            _pages.Length, i => Task.FromResult(page?.Invoke(i) ?? CopyOf(i)),
             progress, cancellationToken);
+
+    // WriteAsync wipes each page it is given, so it gets a copy.
+    private RenderedPage CopyOf(int i) => _pages[i] with { Png = (byte[])_pages[i].Png.Clone() };
 
     [Fact]
     public async Task Odrsbk01_WrittenForDevice_OpensAndReadsEveryPage()
@@ -47,7 +50,7 @@ public sealed class CoreTests : IDisposable
         Assert.Equal([50, 100], progress.Reports);
         using var session = BookSession.Open(path, _publisher, _device, _now);
         for (int i = 0; i < _pages.Length; i++)
-            Assert.Equal(_pages[i], session.ReadPage(i, _now).Png);
+            Assert.Equal(_pages[i].Png, session.ReadPage(i, _now).Png);
     }
 
     [Fact]
@@ -75,7 +78,7 @@ public sealed class CoreTests : IDisposable
 
         await Assert.ThrowsAsync<IOException>(() => WriteAsync(path, request, _publisher));
         string failed = Path.Combine(_directory, "failed", "book.odbook");
-        await Assert.ThrowsAsync<InvalidDataException>(() => WriteAsync(failed, request, _publisher, i => new RenderedPage((byte[])_pages[i].Clone(), 65, 48)));
+        await Assert.ThrowsAsync<InvalidDataException>(() => WriteAsync(failed, request, _publisher, i => CopyOf(i) with { Width = _pages[i].Width + 1 }));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => WriteAsync(failed, request, _publisher, cancellationToken: new CancellationToken(true)));
         Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(failed)!));
         using (var weak = RSA.Create(2048))
