@@ -1,6 +1,7 @@
 using System;
 using System.Buffers.Binary;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
@@ -279,6 +280,15 @@ public partial class MainWindow : Window
                     DateTimeOffset.UtcNow);
 
                 _currentOpenedBookId = bookId;
+
+                // The token names this grant: the server can recompute it from the book, device
+                // fingerprint and expiry it issued.
+                var grant = new byte[16];
+                BinaryPrimitives.WriteInt64BigEndian(grant, bookId);
+                BinaryPrimitives.WriteInt64BigEndian(grant.AsSpan(8), access.ExpiresAtUtc.ToUnixTimeSeconds());
+                _currentWatermarkToken = Convert.ToHexString(
+                    HMACSHA256.HashData(Encoding.UTF8.GetBytes(fingerprint), grant))[..12];
+
                 _currentPageIndex = 0;
 
                 // Zoom returns to 1; ShowPage then recomputes the fit for the new page.
