@@ -42,7 +42,7 @@ public static class BookFormat
         CancellationToken cancellationToken = default)
     {
         ValidateDetails(details);
-        if (pageCount is < 1 or > 2000) throw new InvalidDataException("Unsupported page count.");
+        if (pageCount is < 1 or > BookLimits.MaxPages) throw new InvalidDataException("Unsupported page count.");
         if (publisherSigningKey.KeySize < 3072)
             throw new CryptographicException("Publisher key must be at least RSA-3072.");
         using var deviceKey = device.OpenPublicKey();

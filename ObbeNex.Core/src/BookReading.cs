@@ -50,7 +50,7 @@ public sealed class BookSession : IDisposable
                 throw new CryptographicException("The book signature is invalid or belongs to another publisher.");
             var manifest = JsonSerializer.Deserialize<BookManifest>(header, BookLimits.Json) ?? throw new InvalidDataException("Missing book header.");
             BookFormat.ValidateDetails(new(manifest.BookId, manifest.Title, manifest.Recipient, manifest.IssuedAtUtc, manifest.ExpiresAtUtc));
-            if (manifest.Version != 1 || manifest.Pages == null || manifest.Pages.Length is < 1 or > 2000) throw new InvalidDataException("Unsupported book format.");
+            if (manifest.Version != 1 || manifest.Pages == null || manifest.Pages.Length is < 1 or > BookLimits.MaxPages) throw new InvalidDataException("Unsupported book format.");
             CheckDates(manifest, now);
             if (manifest.DeviceFingerprint != DeviceRequest.Create(devicePrivateKey).Fingerprint)
                 throw new CryptographicException("This copy was issued to a different device.");

@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
-using ObbeNex.Core;
 
 namespace ObbeNex.Core;
 
@@ -76,9 +75,7 @@ public sealed class BookSessionV2 : IDisposable
 
         try
         {
-            if (file.Length is < 16 or > BookLimits.MaxPackageBytes ||
-                file.Length < 16 ||
-                file.Length > BookLimits.MaxPackageBytes)
+            if (file.Length is < 16 or > BookLimits.MaxPackageBytes)
                 throw new InvalidDataException("Invalid protected book size.");
 
             Span<byte> header = stackalloc byte[16];
@@ -123,7 +120,7 @@ public sealed class BookSessionV2 : IDisposable
                 // Pages follow the wrapped key back to back in manifest order, so each offset is
                 // the running sum of the earlier payload lengths.
                 var offsets = new long[manifest.Pages.Length];
-                var current = (long)file.Position;
+                var current = file.Position;
 
                 for (var i = 0; i < manifest.Pages.Length; i++)
                 {
