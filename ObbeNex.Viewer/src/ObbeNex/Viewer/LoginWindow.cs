@@ -80,9 +80,7 @@ public partial class LoginWindow : Window
                 IpAddress = GetLocalIpAddress()
             };
 
-            var loginData = await _api.LoginAsync(request);
-
-            LoginData = loginData;
+            LoginData = await _api.LoginAsync(request);
             StatusText.Text = "";
 
             // Setting DialogResult closes this dialog and makes ShowDialog return true; App then

@@ -564,9 +564,7 @@ public partial class MainWindow : Window
         if (_fitScale <= 0 || double.IsNaN(_fitScale) || double.IsInfinity(_fitScale))
             _fitScale = 1.0;
 
-        double userZoom = Zoom.Value;
-
-        double finalScale = _fitScale * userZoom;
+        double finalScale = _fitScale * Zoom.Value;
 
         PageSurface.Width = _pageOriginalWidth * finalScale;
         PageSurface.Height = _pageOriginalHeight * finalScale;

@@ -271,21 +271,15 @@ public sealed class ViewerApiClient : IDisposable
         if (response.StatusCode ==
             System.Net.HttpStatusCode.Forbidden)
         {
-            string? forbiddenMessage =
-                TryGetApiMessage(body);
-
             throw new UnauthorizedAccessException(
-                forbiddenMessage ??
+                TryGetApiMessage(body) ??
                 "غير مسموح لك بفتح هذا الكتاب.");
         }
 
         if (!response.IsSuccessStatusCode)
         {
-            string? apiMessage =
-                TryGetApiMessage(body);
-
             string message =
-                apiMessage ?? body;
+                TryGetApiMessage(body) ?? body;
 
             throw new HttpRequestException(
                 $"تعذر فتح الكتاب. " +

@@ -127,14 +127,14 @@ public sealed class PageWatermarkRenderer
                     ? 30
                     : 90;
 
-            float rightX =
+            float horizontalStep =
                 bitmap.Width * 0.28f;
 
             // Each row stops 100 px before the right edge.
             for (
                 float x = leftX;
                 x < bitmap.Width - 100;
-                x += rightX)
+                x += horizontalStep)
             {
                 canvas.DrawText(
                     line2,
